@@ -51,9 +51,9 @@ public partial class PmodFunctionsPage : Page
             }
 
             var selectedComponent = Flat(_main.Components).FirstOrDefault(x => string.Equals(x.Id, option.Id, StringComparison.OrdinalIgnoreCase));
-            // updateRelated is false here so toggling a tweak does not cascade into related
-            // components; the conflict clearing above is the only cross-effect.
-            selectedComponent?.SetSelected(option.IsSelected, updateRelated: false, recursive: true);
+            // propagateToChildren is false here so toggling a tweak does not cascade into its
+            // children; the conflict clearing above is the only cross-effect.
+            selectedComponent?.SetSelected(option.IsSelected, propagateToChildren: false, applyOnChange: true);
             return;
         }
 
@@ -66,11 +66,11 @@ public partial class PmodFunctionsPage : Page
         // chosen elsewhere keep it alive.
         if (_main.PmodFunctions.Any(x => x.IsSelected && !x.Id.StartsWith("MAIN\\", StringComparison.OrdinalIgnoreCase)))
         {
-            pmod.SetSelected(true, updateRelated: false, recursive: true);
+            pmod.SetSelected(true, propagateToChildren: false, applyOnChange: true);
         }
         else if (!Flat(pmod.Children).Any(x => x.IsSelected))
         {
-            pmod.SetSelected(false, updateRelated: false, recursive: true);
+            pmod.SetSelected(false, propagateToChildren: false, applyOnChange: true);
         }
     }
 
@@ -82,7 +82,7 @@ public partial class PmodFunctionsPage : Page
             .FirstOrDefault(item => item.Id.Equals(componentId, StringComparison.OrdinalIgnoreCase));
         if (component is not null && component.IsSelected)
         {
-            component.SetSelected(false, updateRelated: true, recursive: true);
+            component.SetSelected(false, propagateToChildren: true, applyOnChange: true);
         }
 
         // The id is dropped from the saved selection even when the component is missing from the

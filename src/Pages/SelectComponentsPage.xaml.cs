@@ -617,7 +617,7 @@ public partial class SelectComponentsPage : Page
             if (blocker.IsSelected)
             {
                 if (blocked.IsSelected)
-                    blocked.SetSelected(false, applyRules: true, markManual: true);
+                    blocked.SetSelected(false, propagateToChildren: true, applyOnChange: true);
 
                 blocked.IsEnabled = false;
                 blocked.DisabledReason = LanguageService.T("Несумісно зі старим інтерфейсом ангару.", "Incompatible with the old garage interface.");
@@ -661,9 +661,9 @@ public partial class SelectComponentsPage : Page
         // If the second item was the one just changed, the first is dropped. In every other case,
         // including a preset or batch with no changed item, the second is dropped.
         if (ReferenceEquals(changed, second))
-            first.SetSelected(false, applyRules: true, markManual: true);
+            first.SetSelected(false, propagateToChildren: true, applyOnChange: true);
         else
-            second.SetSelected(false, applyRules: true, markManual: true);
+            second.SetSelected(false, propagateToChildren: true, applyOnChange: true);
     }
     private void ApplyPmodFunctionExclusion(ModComponent? changed, string componentId, string optionId)
     {

@@ -19,7 +19,7 @@ public static class InstallerMemoryService
         => System.IO.Path.Combine(GetStateFolder(client), StateFileName);
 
     public static string GetLogFile(WotClient client)
-        => System.IO.Path.Combine(GetMemoryFolder(client), "LanbeBex");
+        => System.IO.Path.Combine(GetMemoryFolder(client), "WELNEVEX.log");
 
     private static string GetStateFolder(WotClient client)
     {
