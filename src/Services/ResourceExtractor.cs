@@ -15,7 +15,7 @@ namespace ZalvaVel.Services;
 /// which stages are done, so repeated calls return at once. Apart from the image cache, the state
 /// has no locking.
 /// </summary>
-public static class ResourceExtractor
+public static partial class ResourceExtractor
 {
     private static string? _dir;
     private static bool _uiExtracted;
@@ -203,28 +203,6 @@ public static class ResourceExtractor
         if (!destination.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new IOException("Archive entry points outside target folder: " + entry.FullName);
         return destination;
-    }
-
-    private static bool MatchesRule(string entryName, FileCopyRule rule)
-    {
-        string name = entryName.Replace('\\', '/').Trim('/');
-        string source = rule.SourceFolder.Replace('\\', '/').Trim('/');
-
-        // A source without a wildcard matches that exact entry or anything beneath it as a folder.
-        if (!source.Contains('*'))
-            return name.Equals(source, StringComparison.OrdinalIgnoreCase)
-                || name.StartsWith(source + "/", StringComparison.OrdinalIgnoreCase);
-
-        string directory = Path.GetDirectoryName(source)?.Replace('\\', '/') ?? "";
-        string fileMask = Path.GetFileName(source);
-        if (!name.StartsWith(directory + "/", StringComparison.OrdinalIgnoreCase)) return false;
-
-        string relative = name[(directory.Length + 1)..];
-        if (!rule.Recurse && relative.Contains('/')) return false;
-
-        string fileName = Path.GetFileName(relative);
-        string pattern = "^" + Regex.Escape(fileMask).Replace("\\*", ".*").Replace("\\?", ".") + "$";
-        return Regex.IsMatch(fileName, pattern, RegexOptions.IgnoreCase);
     }
 
     private static string FormatBytes(long bytes)
