@@ -71,7 +71,7 @@ namespace ZalvaVel.Pages
 
             // Progress<T> captures the UI synchronization context here, so this handler runs on
             // the UI thread even when reports come from the Task.Run worker.
-            var progress = new Progress<(int percent, string status)>(p =>
+            IProgress<(int percent, string status)> progress = new Progress<(int percent, string status)>(p =>
             {
                 ProgressBar.Value = p.percent;
                 StatusText.Text = p.status;

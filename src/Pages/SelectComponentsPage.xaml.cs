@@ -259,6 +259,18 @@ public partial class SelectComponentsPage : Page
         return null;
     }
 
+    /// <summary>
+    /// Walks up the visual tree from the element itself and returns the first T, or null when the
+    /// start is null or no ancestor is a T.
+    /// </summary>
+    private static T? FindAncestor<T>(DependencyObject? current) where T : DependencyObject
+    {
+        while (current is not null and not T)
+            current = current is Visual ? VisualTreeHelper.GetParent(current) : LogicalTreeHelper.GetParent(current);
+
+        return current as T;
+    }
+
     private void SearchText_Changed(object sender, TextChangedEventArgs e) => ApplyFilters();
 
     private void Page_PreviewKeyDown(object sender, KeyEventArgs e)
