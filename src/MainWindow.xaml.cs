@@ -61,7 +61,7 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         // Only Back and Next move between pages; dropping the frame's journal keeps a keyboard
-        // "browse back" from changing the page behind their back.
+        // "browse back" from showing a page other than the one they count on.
         PageFrame.Navigated += (_, _) =>
         {
             while (PageFrame.CanGoBack) PageFrame.RemoveBackEntry();
