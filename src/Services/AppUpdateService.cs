@@ -13,10 +13,10 @@ namespace ZalvaVel.Services;
 public static class AppUpdateService
 {
     /// <summary>
-    /// The host the pack's own add-ons are downloaded from (see InstallerService). Its latest-release
+    /// The release repository the pack's own add-ons are downloaded from (see InstallerService). Its latest-release
     /// answer is JSON with tag_name (the version, "v" allowed in front) and html_url (the page).
     /// </summary>
-    private const string LatestReleaseUrl = "https://pack-releases.example/WELNEVEX-Pack/releases/latest";
+    private const string LatestReleaseUrl = "https://pack-releases.example/MODSINQ/releases/latest";
 
     /// <summary>
     /// Never throws: no network, a slow host, a refused or malformed answer, an older or equal
