@@ -13,8 +13,8 @@ namespace ZalvaVel.Services;
 public static class AppUpdateService
 {
     /// <summary>
-    /// The release repository the pack's own add-ons are downloaded from (see InstallerService). Its latest-release
-    /// answer is JSON with tag_name (the version, "v" allowed in front) and html_url (the page).
+    /// The release repository the pack's own add-ons are downloaded from (see InstallerService).
+    /// Its latest-release answer is JSON with tag_name (the version, "v" allowed in front) and html_url (the page).
     /// </summary>
     private const string LatestReleaseUrl = "https://pack-releases.example/MODSINQ/releases/latest";
 
