@@ -6,7 +6,8 @@ public class FileCopyRule
     public string DestSubfolder   { get; set; } = "";
     public bool   Recurse         { get; set; } = true;
     /// <summary>
-    /// No line in these files reads FallbackOnly, so what setting it changes is decided elsewhere.
+    /// The file comes from the installer's bundled copy only when the component's download failed
+    /// and fell back to it; otherwise InstallerService skips this rule (extraction still takes it).
     /// </summary>
     public bool   FallbackOnly    { get; set; } = false;
 }

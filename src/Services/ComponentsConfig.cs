@@ -26,6 +26,8 @@ public static class ComponentsConfig
         all["MAIN"].FilesToCopy.Add(new FileCopyRule { SourceFolder = @"AppFiles\_FIX\izeberg.modssettingsapi_1.7.1.wotmod", DestSubfolder = @"MODS\", Recurse = true });
         all["MAIN"].FilesToCopy.Add(new FileCopyRule { SourceFolder = @"AppFiles\_FIX\me.poliroid.modslistapi_1.8.0.wotmod", DestSubfolder = @"MODS\", Recurse = true });
         all["MAIN"].FilesToCopy.Add(new FileCopyRule { SourceFolder = @"AppFiles\_FIX\aslain.modssettingsbridge_1.0.3.wotmod", DestSubfolder = @"MODS\", Recurse = true });
+        // The bundled menu module is copied only when its download falls back to it.
+        all["MAIN"].FilesToCopy.Add(new FileCopyRule { SourceFolder = @"AppFiles\_FIX\aslain.modmenu_2.1.06.wotmod", DestSubfolder = @"MODS\", Recurse = true, FallbackOnly = true });
 
         // ?? Сучасні приціли
         all["MAIN\\sights"] = C(all["MAIN"], "MAIN\\sights", "?? Сучасні приціли");
