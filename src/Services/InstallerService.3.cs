@@ -205,9 +205,11 @@ namespace ZalvaVel.Services
                 return;
 
             // The newest matching download is tried first. The loop stops after the first valid
-            // zip or .wotmod, and a damaged zip just moves on to the next candidate.
+            // zip or .wotmod, and a damaged zip just moves on to the next candidate. A download
+            // matches when its name contains a prefix, since many names carry an author part in
+            // front (e.g. "wnxstat" in "me.under_pressure.welnevex.wnxstat_1.2.4.wotmod").
             var files = Directory.GetFiles(tempDir, "*", SearchOption.TopDirectoryOnly)
-                .Where(p => filePrefixes.Any(prefix => Path.GetFileName(p).StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
+                .Where(p => filePrefixes.Any(prefix => Path.GetFileName(p).Contains(prefix, StringComparison.OrdinalIgnoreCase)))
                 .OrderByDescending(File.GetLastWriteTimeUtc)
                 .ToArray();
 
