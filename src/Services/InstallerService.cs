@@ -693,7 +693,10 @@ public partial class InstallerService
         if (request.PreserveResolvedFileName)
         {
             var disposition = response.Content.Headers.ContentDisposition;
-            var resolved = (disposition?.FileNameStar ?? disposition?.FileName ?? Path.GetFileName(new Uri(url).AbsolutePath))?.Trim('"', ' ');
+            // The server's file name, else the last segment of the address the redirects ended at.
+            var finalUri = response.RequestMessage?.RequestUri ?? new Uri(url);
+            var resolved = (disposition?.FileNameStar ?? disposition?.FileName
+                ?? Uri.UnescapeDataString(Path.GetFileName(finalUri.AbsolutePath))).Trim('"', ' ');
             if (!string.IsNullOrWhiteSpace(resolved) && resolved.IndexOfAny(Path.GetInvalidFileNameChars()) < 0)
                 destination = Path.Combine(Path.GetDirectoryName(destination)!, resolved);
         }
