@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using ZalvaVel.Models;
@@ -150,13 +151,13 @@ public partial class SelectDirPage : Page
     }
 
     /// <summary>
-    /// The first region code found anywhere in the path wins, checked in this order; a path with
-    /// none of them falls back to EU.
+    /// The first region code found in the path wins, checked in this order; a code counts only
+    /// where no letter touches it, so "Ruslan" is no RU. A path with none of them falls back to EU.
     /// </summary>
     private static string DetectRealm(string path)
     {
         foreach (var r in new[] { "RU", "EU", "NA", "ASIA" })
-            if (path.Contains(r, StringComparison.OrdinalIgnoreCase)) return r;
+            if (Regex.IsMatch(path, $"(?<![A-Z]){r}(?![A-Z])", RegexOptions.IgnoreCase)) return r;
         return "EU";
     }
 

@@ -315,10 +315,11 @@ public static class WotFinder
         else
         {
             // The first name in this order found in the upper-cased path wins, so RU is tested
-            // before EU.
+            // before EU. A name counts only where no letter touches it ("World_of_Tanks_EU"), so
+            // the letters inside a user or folder name ("Ruslan") are no realm.
             foreach (var candidate in new[] { "RU", "EU", "NA", "ASIA" })
             {
-                if (path.ToUpper().Contains(candidate))
+                if (Regex.IsMatch(path.ToUpper(), $"(?<![A-Z]){candidate}(?![A-Z])"))
                 {
                     realm = candidate;
                     break;
