@@ -198,6 +198,12 @@ public partial class InstallerService
                 await promptGate.WaitAsync(ct);
                 try
                 {
+                    // Another part of the same add-on may have been skipped while this one waited
+                    // for the prompt; that answer stands for this part too.
+                    lock (_skippedIds)
+                    {
+                        if (_skippedIds.Contains(request.Id)) return;
+                    }
                     // An id with no entry in selectedById is never offered as a skip, so its
                     // failure always ends up in the throw below.
                     bool shouldSkip = selectedById.TryGetValue(request.Id, out var component)
