@@ -159,6 +159,11 @@ namespace ZalvaVel.Pages
                 // complete a decision nobody is waiting for.
                 SkipErrorBox.Visibility = Visibility.Collapsed;
                 WriteInstallErrorLog(e);
+                // A failed install frees the navigation again: Back to try once more, Next (Close)
+                // and Cancel to leave.
+                _main.BtnBack.IsEnabled = true;
+                _main.BtnNext.IsEnabled = true;
+                _main.BtnCancel.IsEnabled = true;
                 MessageBox.Show(
                     message,
                     LanguageService.T("Помилка", "Error"),
