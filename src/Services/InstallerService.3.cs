@@ -67,9 +67,9 @@ namespace ZalvaVel.Services
             foreach (var stale in staleModules)
                 SafeDeleteFile(stale);
 
-            // The same prefix limits both the top-level files picked from tempDir and the .wotmod
-            // entries taken from inside the archive.
-            InstallWgModsAny(ids, @"MAIN\garage\vehicleStatInspector", tempDir, new[] { "gravity.vehicle_stat_inspector" }, client, installedPaths, new[] { "gravity.vehicle_stat_inspector" });
+            // The top-level files are picked by the same name part as the archive checked above;
+            // only the gravity.vehicle_stat_inspector .wotmod entries are taken from inside it.
+            InstallWgModsAny(ids, @"MAIN\garage\vehicleStatInspector", tempDir, new[] { "vehicle_stat_inspector" }, client, installedPaths, new[] { "gravity.vehicle_stat_inspector" });
         }
 
         private static void InstallBallisticCalculatorDownloaded(HashSet<string> ids, string tempDir, WotClient client, List<string> installedPaths)
