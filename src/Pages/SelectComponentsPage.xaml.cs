@@ -521,12 +521,12 @@ public partial class SelectComponentsPage : Page
             _main.SelectedPmodFunctionIds.Clear();
             foreach (var option in _main.PmodFunctions.Where(option => option.IsSelected))
                 _main.SelectedPmodFunctionIds.Add(option.Id);
+            // Compatibility rules run after the preset is applied and under its guard, so a preset
+            // that selects conflicting items is corrected here and keeps its name.
+            ApplyCompatibilityRules();
         }
         finally { _applyingPreset = false; }
         UpdateDisk();
-        // Compatibility rules run after the preset is applied, so a preset that selects
-        // conflicting items is corrected here.
-        ApplyCompatibilityRules();
         // Re-showing the preview refreshes it with any data the preset may have changed.
         if (_currentPreview is not null) ShowPreview(_currentPreview);
     }
@@ -796,8 +796,10 @@ public partial class SelectComponentsPage : Page
 
     private static string? GetTopCategory(ModComponent component)
     {
+        // The climb stops at a category under the root, as the tree shows the wrapper root's
+        // children as its top level.
         var pointer = component;
-        while (pointer.Parent is not null)
+        while (pointer.Parent is not null && !pointer.IsTopLevelCategory)
             pointer = pointer.Parent;
 
         // A leaf sitting at the root has no category and is left out of the summary.
