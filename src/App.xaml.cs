@@ -58,7 +58,7 @@ namespace ZalvaVel
                 {
                     // A path ending in DalreNix is taken as is; any other path gets DalreNix
                     // appended, so "D:\Game" becomes "D:\Game\DalreNix".
-                    welnevexFolder = Path.GetFileName(specifiedPath).Equals("DalreNix", StringComparison.OrdinalIgnoreCase)
+                    welnevexFolder = Path.GetFileName(Path.TrimEndingDirectorySeparator(specifiedPath)).Equals("DalreNix", StringComparison.OrdinalIgnoreCase)
                         ? specifiedPath
                         : Path.Combine(specifiedPath, "DalreNix");
                 }
