@@ -115,8 +115,8 @@ public partial class MainWindow : Window
     {
         var page = _pages[_pageIndex];
 
-        // Next is enabled again on the install page only after a successful install, relabelled
-        // Close by the page.
+        // Next is enabled again on the install page only when the install ends, successfully or
+        // not, and reads Close there.
         if (page == _installing)
         {
             Close();
