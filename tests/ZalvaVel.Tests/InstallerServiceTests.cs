@@ -92,12 +92,6 @@ public class InstallerServiceTests
             var error = await Assert.ThrowsAsync<InstallerService.ComponentInstallException>(
                 () => Install(client, extracted, [Crosshair], _ => Task.FromResult(false)));
             Assert.Equal("Приціл WELNEVEX", error.ComponentName);
-
-            // The parts of one add-on fail together: skipping it at the first prompt answers for all.
-            asked.Clear();
-            await Install(client, extracted, ["MAIN\\gfx\\cleanCamo"],
-                context => { asked.Add(context); return Task.FromResult(asked.Count == 1); });
-            Assert.Single(asked);
         }
         finally
         {

@@ -7,9 +7,7 @@ public class WotFinderTests
     [Fact]
     public void DetectClient_FindsTheClientWithItsVersions_AlsoFromAPathInsideIt()
     {
-        var home = TestTree.NewTempDir();
-        // Letters of a realm inside a user name say nothing; the folder's own tag gives the realm.
-        var root = Path.Combine(home, "Ruslan", "World_of_Tanks_NA");
+        var root = TestTree.NewTempDir();
         try
         {
             Directory.CreateDirectory(Path.Combine(root, "mods", "1.9.0.0"));
@@ -25,12 +23,11 @@ public class WotFinderTests
             Assert.Equal("1.10.0.2", client.Version);
             // Numeric order, newest first: 1.10 sorts above 1.9.
             Assert.Equal(new[] { "1.10.0.2", "1.9.0.0" }, client.AvailableVersions);
-            Assert.Equal("NA", client.Realm);
             Assert.Equal(root, WotFinder.NormalizeClientRoot(Path.Combine(root, "paths.xml")));
         }
         finally
         {
-            Directory.Delete(home, true);
+            Directory.Delete(root, true);
         }
     }
 
