@@ -96,13 +96,13 @@ namespace ZalvaVel.Pages
         /// included, indented four spaces per level, and still walks the children of unselected
         /// nodes.
         /// </summary>
-        private void AppendSelected(System.Text.StringBuilder sb, IEnumerable<ModComponent> list, int lvl)
+        private void AppendSelected(System.Text.StringBuilder sb, IEnumerable<ModComponent> list, int level)
         {
-            foreach (var c in list)
+            foreach (var component in list)
             {
-                if (c.IsSelected)
-                    sb.AppendLine($"{new string(' ', lvl * 4)}• {c.CleanName}");
-                AppendSelected(sb, c.Children, lvl + 1);
+                if (component.IsSelected)
+                    sb.AppendLine($"{new string(' ', level * 4)}• {component.CleanName}");
+                AppendSelected(sb, component.Children, level + 1);
             }
         }
 

@@ -640,11 +640,11 @@ namespace ZalvaVel.Pages
         /// </summary>
         private static IEnumerable<ModComponent> FlattenAll(IEnumerable<ModComponent> list)
         {
-            foreach (var c in list)
+            foreach (var component in list)
             {
-                yield return c;
-                foreach (var ch in FlattenAll(c.Children))
-                    yield return ch;
+                yield return component;
+                foreach (var child in FlattenAll(component.Children))
+                    yield return child;
             }
         }
 

@@ -57,14 +57,14 @@ public partial class SelectDirPage : Page
 
     private void CmbClients_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (CmbClients.SelectedItem is WotClient c)
+        if (CmbClients.SelectedItem is WotClient client)
         {
-            _main.SelectedClient = c;
-            CmbVersions.ItemsSource = c.AvailableVersions;
+            _main.SelectedClient = client;
+            CmbVersions.ItemsSource = client.AvailableVersions;
             // Selecting the client's own version first; if that string is not among
             // AvailableVersions the index stays -1 and the first entry is used instead.
-            CmbVersions.SelectedItem = c.Version;
-            if (CmbVersions.SelectedIndex < 0 && c.AvailableVersions.Any())
+            CmbVersions.SelectedItem = client.Version;
+            if (CmbVersions.SelectedIndex < 0 && client.AvailableVersions.Any())
                 CmbVersions.SelectedIndex = 0;
             SaveOptions();
         }
@@ -75,9 +75,9 @@ public partial class SelectDirPage : Page
         // Assigning ItemsSource in the client handler raises this event before a version is
         // chosen, so a missing client or a non-string item is ignored.
         if (_main.SelectedClient == null) return;
-        if (CmbVersions.SelectedItem is string v)
+        if (CmbVersions.SelectedItem is string version)
         {
-            _main.SelectedClient.Version = v;
+            _main.SelectedClient.Version = version;
             SaveOptions();
         }
     }
@@ -106,15 +106,15 @@ public partial class SelectDirPage : Page
         // instead of adding a duplicate.
         var existing = _main.WotClients.FirstOrDefault(c => string.Equals(c.Path, path, StringComparison.OrdinalIgnoreCase));
         // Detection is preferred; a manual client is built only when the finder returns null.
-        var c = existing ?? WotFinder.DetectClient(path) ?? CreateManualClient(path);
+        var client = existing ?? WotFinder.DetectClient(path) ?? CreateManualClient(path);
 
-        if (existing == null) _main.WotClients.Add(c);
+        if (existing == null) _main.WotClients.Add(client);
 
         // Resetting ItemsSource to null forces the combo box to re-read the list, so a newly added
         // client appears before it is selected.
         CmbClients.ItemsSource = null;
         CmbClients.ItemsSource = _main.WotClients;
-        CmbClients.SelectedItem = c;
+        CmbClients.SelectedItem = client;
     }
 
     /// <summary>
@@ -156,8 +156,8 @@ public partial class SelectDirPage : Page
     /// </summary>
     private static string DetectRealm(string path)
     {
-        foreach (var r in new[] { "RU", "EU", "NA", "ASIA" })
-            if (Regex.IsMatch(path, $"(?<![A-Z]){r}(?![A-Z])", RegexOptions.IgnoreCase)) return r;
+        foreach (var realm in new[] { "RU", "EU", "NA", "ASIA" })
+            if (Regex.IsMatch(path, $"(?<![A-Z]){realm}(?![A-Z])", RegexOptions.IgnoreCase)) return realm;
         return "EU";
     }
 

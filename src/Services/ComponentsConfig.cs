@@ -105,10 +105,10 @@ public static class ComponentsConfig
         };
         // All these rules share one destination folder, so files with the same name would
         // overwrite each other there.
-        foreach (var p in pmodConfigFiles)
+        foreach (var configFile in pmodConfigFiles)
             all["MAIN\\PMOD"].FilesToCopy.Add(new FileCopyRule
             {
-                SourceFolder = p,
+                SourceFolder = configFile,
                 DestSubfolder = @"mods\configs\pmod",
                 Recurse = true
             });
@@ -797,7 +797,7 @@ public static class ComponentsConfig
         // Every field the tree and the installer read is set here. SizeBytes, IsEnabled,
         // DisabledReason and IsHidden may still be overwritten after this call, so the last
         // assignment in Build wins.
-        var c = new ModComponent
+        var component = new ModComponent
         {
             Id = id,
             Name = name,
@@ -811,8 +811,8 @@ public static class ComponentsConfig
         // Children are attached in call order, so the order of AddComponent calls in Build is the
         // order in which entries appear under each parent. A null parent creates a root that is not
         // attached anywhere.
-        parent?.Children.Add(c);
-        return c;
+        parent?.Children.Add(component);
+        return component;
     }
 
     /// <summary>

@@ -13,17 +13,17 @@ public static class WotFinder
 {
     public static List<WotClient> FindClients()
     {
-        var r = new List<WotClient>();
+        var clients = new List<WotClient>();
         foreach (var path in FindCandidatePaths())
         {
-            var c = Detect(path);
+            var client = Detect(path);
             // Detect normalizes the path again, so two candidate paths can produce the same root.
             // This check keeps only the first client found for it.
-            if (c != null && !r.Any(x => string.Equals(x.Path, c.Path, StringComparison.OrdinalIgnoreCase)))
-                r.Add(c);
+            if (client != null && !clients.Any(x => string.Equals(x.Path, client.Path, StringComparison.OrdinalIgnoreCase)))
+                clients.Add(client);
         }
 
-        return r;
+        return clients;
     }
 
     /// <summary>
