@@ -672,12 +672,11 @@ namespace ZalvaVel.Pages
                     case "MAIN\\gfx\\tweaker\\clouds":
                     case "MAIN\\gfx\\tweaker\\skyFog":
                     {
-                        var component = new ModComponent
+                        yield return new ModComponent
                         {
                             Id = option.Id,
                             Name = option.DisplayName
                         };
-                        yield return component;
                         break;
                     }
                 }
