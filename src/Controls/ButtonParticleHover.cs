@@ -149,7 +149,7 @@ public static class ButtonParticleHover
             _showShimmer = showShimmer;
             _timer = new DispatcherTimer(DispatcherPriority.Render)
             {
-                Interval = TimeSpan.FromMilliseconds(32)
+                Interval = TimeSpan.FromSeconds(FrameSeconds)
             };
             _timer.Tick += Timer_Tick;
         }
