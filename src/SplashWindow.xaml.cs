@@ -87,8 +87,8 @@ public partial class SplashWindow : System.Windows.Window
             ((TranslateTransform)letter.RenderTransform).Y = Math.Round((1 - eased) * 7);
         }
 
-        // Seven letters (the space adds none) give 6 * 0.14 + 0.42 = 1.26s, then 0.32s to settle,
-        // so completion comes at 1.58s.
+        // Twelve letters (the space adds none) give 11 * 0.14 + 0.42 = 1.96s, then 0.32s to
+        // settle, so completion comes at 2.28s.
         var introDuration = (_logoLetters.Count - 1) * LetterStepSeconds + LetterDurationSeconds;
         if (elapsed >= introDuration + SettleDurationSeconds)
         {
