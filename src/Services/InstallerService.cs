@@ -45,7 +45,7 @@ public partial class InstallerService
                 Id = protankiTweakerModuleIds[0],
                 Url = "https://protanki.eu/en/mods/wot-tweaker/download",
                 FileName = ProTankiTweakerArchive,
-                WgModsPage = "https://protanki.eu/en/mods/wot-tweaker/download",
+                ModPage = "https://protanki.eu/en/mods/wot-tweaker/download",
                 LinkHint = "tweaker",
                 GroupIds = protankiTweakerModuleIds
             });
@@ -98,7 +98,7 @@ public partial class InstallerService
         // can be set on it.
         if (ids.Contains("MAIN\\garage\\oldHangarInterface"))
         {
-            requests.Add(new DownloadRequest { Id = "MAIN\\garage\\oldHangarInterface", Url = "https://modp.wgcdn.co/media/mod_files/LegacyHangarUI_Navbar_tDNeABa.rar", FileName = "LegacyHangarUI_Navbar.rar", WgModsPage = "https://wgmods.net/7692/", LinkHint = "LegacyHangarUI_Navbar", PreserveResolvedFileName = true });
+            requests.Add(new DownloadRequest { Id = "MAIN\\garage\\oldHangarInterface", Url = "https://modp.wgcdn.co/media/mod_files/LegacyHangarUI_Navbar_tDNeABa.rar", FileName = "LegacyHangarUI_Navbar.rar", ModPage = "https://wgmods.net/7692/", LinkHint = "LegacyHangarUI_Navbar", PreserveResolvedFileName = true });
         }
         AddIf(ids, requests, "MAIN\\system\\spotMeter", "https://modp.wgcdn.co/media/mod_files/spotmeter-v7.0.0.wotmod", "spotmeter-v7.0.0.wotmod", "https://wgmods.net/7661/", "spotmeter");
         AddIf(ids, requests, "MAIN\\sense\\lazerok07", "https://pack-releases.example/MODSINQ/releases/download/Sense/lazerok07_new.zip", "lazerok07_new.zip", "https://pack-releases.example/MODSINQ/releases/tag/Sense", "lazerok07");
@@ -126,16 +126,16 @@ public partial class InstallerService
         // skipped set.
         if (ids.Contains("MAIN\\gfx\\skyDome\\dynamicWeather"))
         {
-            requests.Add(new DownloadRequest { Id = "MAIN\\gfx\\skyDome\\dynamicWeather", Url = "https://pack-releases.example/MODSINQ/releases/download/weather/WeatherMod.wotmod", FileName = "WeatherMod.wotmod", WgModsPage = "https://pack-releases.example/MODSINQ/releases/tag/weather", LinkHint = "WeatherMod.wotmod" });
-            requests.Add(new DownloadRequest { Id = "MAIN\\gfx\\skyDome\\dynamicWeather", Url = "https://pack-releases.example/MODSINQ/releases/download/weather/weather_packs.zip", FileName = "weather_packs.zip", WgModsPage = "https://pack-releases.example/MODSINQ/releases/tag/weather", LinkHint = "weather_packs.zip" });
+            requests.Add(new DownloadRequest { Id = "MAIN\\gfx\\skyDome\\dynamicWeather", Url = "https://pack-releases.example/MODSINQ/releases/download/weather/WeatherMod.wotmod", FileName = "WeatherMod.wotmod", ModPage = "https://pack-releases.example/MODSINQ/releases/tag/weather", LinkHint = "WeatherMod.wotmod" });
+            requests.Add(new DownloadRequest { Id = "MAIN\\gfx\\skyDome\\dynamicWeather", Url = "https://pack-releases.example/MODSINQ/releases/download/weather/weather_packs.zip", FileName = "weather_packs.zip", ModPage = "https://pack-releases.example/MODSINQ/releases/tag/weather", LinkHint = "weather_packs.zip" });
         }
         // Clean camo HD ships as three separate parts, each with its own mod page. They share one
         // Id, so a failure on any part offers to skip the whole add-on.
         if (ids.Contains("MAIN\\gfx\\cleanCamo"))
         {
-            requests.Add(new DownloadRequest { Id = "MAIN\\gfx\\cleanCamo", Url = "https://modp.wgcdn.co/media/mod_files/cleantanks.hd.part.1.910.zip", FileName = "cleantanks.hd.part.1.910.zip", WgModsPage = "https://wgmods.net/6997/", LinkHint = "cleantanks.hd.part.1" });
-            requests.Add(new DownloadRequest { Id = "MAIN\\gfx\\cleanCamo", Url = "https://modp.wgcdn.co/media/mod_files/cleantanks.hd.part.2.910.zip", FileName = "cleantanks.hd.part.2.910.zip", WgModsPage = "https://wgmods.net/6996/", LinkHint = "cleantanks.hd.part.2" });
-            requests.Add(new DownloadRequest { Id = "MAIN\\gfx\\cleanCamo", Url = "https://modp.wgcdn.co/media/mod_files/cleantanks.hd.part.3.910.zip", FileName = "cleantanks.hd.part.3.910.zip", WgModsPage = "https://wgmods.net/7687/", LinkHint = "cleantanks.hd.part.3" });
+            requests.Add(new DownloadRequest { Id = "MAIN\\gfx\\cleanCamo", Url = "https://modp.wgcdn.co/media/mod_files/cleantanks.hd.part.1.910.zip", FileName = "cleantanks.hd.part.1.910.zip", ModPage = "https://wgmods.net/6997/", LinkHint = "cleantanks.hd.part.1" });
+            requests.Add(new DownloadRequest { Id = "MAIN\\gfx\\cleanCamo", Url = "https://modp.wgcdn.co/media/mod_files/cleantanks.hd.part.2.910.zip", FileName = "cleantanks.hd.part.2.910.zip", ModPage = "https://wgmods.net/6996/", LinkHint = "cleantanks.hd.part.2" });
+            requests.Add(new DownloadRequest { Id = "MAIN\\gfx\\cleanCamo", Url = "https://modp.wgcdn.co/media/mod_files/cleantanks.hd.part.3.910.zip", FileName = "cleantanks.hd.part.3.910.zip", ModPage = "https://wgmods.net/7687/", LinkHint = "cleantanks.hd.part.3" });
         }
         AddIf(ids, requests, "MAIN\\gfx\\cleanCamoSd", "https://modp.wgcdn.co/media/mod_files/cleantanks.sd.910.zip", "cleantanks.sd.910.zip", "https://wgmods.net/6998/", "cleantanks.sd", null, null, null, false);
         AddIf(ids, requests, "MAIN\\garage\\camoSelector", "https://modp.wgcdn.co/media/mod_files/gravity.camo_selector.2.4.1.0.3.2.2.zip", "gravity.camo_selector.2.4.1.0.3.2.2.zip", "https://wgmods.net/7711/", "gravity.camo_selector");
@@ -365,7 +365,7 @@ public partial class InstallerService
         public string Id { get; set; } = "";
         public string Url { get; set; } = "";
         public string FileName { get; set; } = "";
-        public string? WgModsPage { get; set; }
+        public string? ModPage { get; set; }
         // A part of the current file's link on the mod page, used to pick that link.
         public string? LinkHint { get; set; }
         // A second direct link, tried after the first one's retries fail.
@@ -387,13 +387,13 @@ public partial class InstallerService
     /// </summary>
     private static void AddIf(
         HashSet<string> ids, List<DownloadRequest> requests, string id, string url, string fileName,
-        string? wgModsPage = null, string? linkHint = null, string? mirrorUrl = null,
+        string? modPage = null, string? linkHint = null, string? mirrorUrl = null,
         IReadOnlyCollection<string>? groupIds = null, string? fallbackPath = null, bool useModPageLookup = true)
     {
         if (!ids.Contains(id)) return;
         requests.Add(new DownloadRequest
         {
-            Id = id, Url = url, FileName = fileName, WgModsPage = wgModsPage, LinkHint = linkHint,
+            Id = id, Url = url, FileName = fileName, ModPage = modPage, LinkHint = linkHint,
             MirrorUrl = mirrorUrl, GroupIds = groupIds, FallbackPath = fallbackPath, UseModPageLookup = useModPageLookup
         });
     }
@@ -664,12 +664,12 @@ public partial class InstallerService
         foreach (var url in new[] { request.Url, request.MirrorUrl })
             if (!string.IsNullOrWhiteSpace(url) && await TryWithRetriesAsync(url)) return;
 
-        if (request.UseModPageLookup && !string.IsNullOrWhiteSpace(request.WgModsPage) && !string.IsNullOrWhiteSpace(request.LinkHint))
+        if (request.UseModPageLookup && !string.IsNullOrWhiteSpace(request.ModPage) && !string.IsNullOrWhiteSpace(request.LinkHint))
         {
             string? link = null;
             try
             {
-                link = await FindLinkOnModPageAsync(http, request.WgModsPage, request.LinkHint, Path.GetExtension(request.FileName), ct);
+                link = await FindLinkOnModPageAsync(http, request.ModPage, request.LinkHint, Path.GetExtension(request.FileName), ct);
             }
             catch (Exception ex) when (!ct.IsCancellationRequested)
             {
