@@ -192,12 +192,12 @@ namespace ZalvaVel.Services
             }
         }
 
-        private static void InstallWgModsAny(HashSet<string> ids, string id, string tempDir, string filePrefix, WotClient client, List<string> installedPaths)
+        private static void InstallWgModsAny(HashSet<string> ids, string id, string tempDir, string fileNamePart, WotClient client, List<string> installedPaths)
         {
-            InstallWgModsAny(ids, id, tempDir, new[] { filePrefix }, client, installedPaths, null);
+            InstallWgModsAny(ids, id, tempDir, new[] { fileNamePart }, client, installedPaths, null);
         }
 
-        private static void InstallWgModsAny(HashSet<string> ids, string id, string tempDir, IReadOnlyCollection<string> filePrefixes, WotClient client, List<string> installedPaths, IReadOnlyCollection<string>? archiveWotmodPrefixes = null, bool allowRootAudio = false, string? archiveEntryPrefix = null)
+        private static void InstallWgModsAny(HashSet<string> ids, string id, string tempDir, IReadOnlyCollection<string> fileNameParts, WotClient client, List<string> installedPaths, IReadOnlyCollection<string>? archiveWotmodPrefixes = null, bool allowRootAudio = false, string? archiveEntryPrefix = null)
         {
             if (!ids.Contains(id))
                 return;
@@ -206,10 +206,10 @@ namespace ZalvaVel.Services
 
             // The newest matching download is tried first. The loop stops after the first valid
             // zip or .wotmod, and a damaged zip just moves on to the next candidate. A download
-            // matches when its name contains a prefix, since many names carry an author part in
-            // front (e.g. "wnxstat" in "me.under_pressure.welnevex.wnxstat_1.2.4.wotmod").
+            // matches when its name contains one of the parts, since many names carry an author
+            // part in front (e.g. "wnxstat" in "me.under_pressure.welnevex.wnxstat_1.2.4.wotmod").
             var files = Directory.GetFiles(tempDir, "*", SearchOption.TopDirectoryOnly)
-                .Where(p => filePrefixes.Any(prefix => Path.GetFileName(p).Contains(prefix, StringComparison.OrdinalIgnoreCase)))
+                .Where(p => fileNameParts.Any(part => Path.GetFileName(p).Contains(part, StringComparison.OrdinalIgnoreCase)))
                 .OrderByDescending(File.GetLastWriteTimeUtc)
                 .ToArray();
 
